@@ -224,6 +224,7 @@ namespace Sonata.UtilsCOM
         /// </summary>
         private string SendRequest(HttpWebRequest request)
         {
+            StatusCode = 0;
             if (request == null) return null;
 
             LastError = "";
@@ -231,8 +232,8 @@ namespace Sonata.UtilsCOM
             {
                 using (HttpWebResponse webResponse = (HttpWebResponse)request.GetResponse())
                 {
-                    // StatusCode is assigned only when GetResponse returns a response object. When
-                    // it throws, the catch below leaves StatusCode as it was.
+                    // GetResponse throws for a 4xx or 5xx reply: the catch below then takes the
+                    // code from the exception's response, and a call with no reply keeps 0.
                     StatusCode = (int)webResponse.StatusCode;
                     if (UseDebug)
                         Log("    результат запиту (" + StatusCode.ToString() + "): " + GetHttpStatusText(webResponse.StatusCode));
@@ -259,6 +260,7 @@ namespace Sonata.UtilsCOM
             }
             catch (Exception e)
             {
+                if ((e as WebException)?.Response is HttpWebResponse errorResponse) StatusCode = (int)errorResponse.StatusCode;
                 Log("  " + e.Message);
                 LastError = e.Message;
                 return null;

@@ -274,8 +274,9 @@ namespace Sonata.UtilsCOM
         {
             LastError = "";
             // Clearing first keeps the token request free of any old bearer header. If sign-in
-            // fails, later requests also go without one.
+            // fails, no token is left either, so the next call signs in again.
             Factory.Http.Autorization = "";
+            Token = "";
 
             if (host == "")
             {
