@@ -99,8 +99,8 @@ namespace Sonata.UtilsCOM
                 return null;
             try
             {
-                // blankId and reportDate are appended as given, without URL escaping.
-                point = point + "?reportid=" + blankId + "&reportdate=" + reportDate;
+                // Escaped, so a "+" in a date such as 2024-03-31T00:00:00+0000 is not read as a space.
+                point = point + "?reportid=" + Uri.EscapeDataString(blankId) + "&reportdate=" + Uri.EscapeDataString(reportDate);
 
                 Factory.Http.ContentType = "multipart/form-data";
                 string s = Factory.Http.Post(host + point, "file", reportFileName, reportData);
@@ -213,11 +213,11 @@ namespace Sonata.UtilsCOM
             // A non-empty reportGuid wins and the dates are ignored. dateMin "A" with dateMax "B"
             // gives "?after=A&before=B"; only dateMax gives "?&before=B"; neither gives no query.
             string sPar = "";
-            if (reportGuid != "") sPar = "fileid=" + reportGuid; 
+            if (reportGuid != "") sPar = "fileid=" + Uri.EscapeDataString(reportGuid); 
             else
             {
-                if (dateMin != null && dateMin != "") sPar = sPar + "after=" + dateMin;
-                if (dateMax != null && dateMax != "") sPar = sPar + "&before=" + dateMax;
+                if (dateMin != null && dateMin != "") sPar = sPar + "after=" + Uri.EscapeDataString(dateMin);
+                if (dateMax != null && dateMax != "") sPar = sPar + "&before=" + Uri.EscapeDataString(dateMax);
             }
 
             if (sPar != "") sPar = "?" + sPar;
