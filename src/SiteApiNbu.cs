@@ -14,13 +14,12 @@ namespace Sonata.UtilsCOM
             // MinValue makes the first EnsureAutorization always sign in.
             FTokenExpiresTime = DateTime.MinValue;
             FLastLogin = "";
-            UseDebug = false;
             Token = "";
             LastError = "";
         }
 
         /// <summary>Режим детальної діагностики</summary>
-        public bool UseDebug { get; set; }
+        public bool UseDebug { get { return Factory.Http.UseDebug; } set { Factory.Http.UseDebug = value; } }
         /// <summary>Токен авторизації</summary>
         public string Token { get; private set; }
         /// <summary>Текст останньої помилки</summary>
