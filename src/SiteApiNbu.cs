@@ -293,11 +293,10 @@ namespace Sonata.UtilsCOM
                 return false;
             }
 
-            // Password must stay the last parameter: the debug log masks everything from
-            // "password=" onward. Both values are escaped, so "&" or "=" in them cannot split the
-            // query.
+            // The parameters go in the form-urlencoded body, so the password stays out of the URL
+            // and of the logs. Both values are escaped, so "&" or "=" in them cannot split the form.
             string lParams = "grant_type=password&client_id=portal&username=" + Uri.EscapeDataString(login) + "&password=" + Uri.EscapeDataString(pass);
-            result = Post("oauth/token?" + lParams, host, login, pass, "", autorization: true);
+            result = Post("oauth/token", host, login, pass, lParams, autorization: true);
 
 
             if (result != null)

@@ -16,9 +16,10 @@ var tokens = new ConcurrentDictionary<string, DateTime>();
 var files = new ConcurrentDictionary<string, SentFile>();
 const int TokenSeconds = 300;
 
-app.MapPost("/oauth/token", (HttpRequest request) =>
+// The token request carries its parameters in a form-urlencoded body, never in the URL.
+app.MapPost("/oauth/token", async (HttpRequest request) =>
 {
-    var q = request.Query;
+    var q = request.HasFormContentType ? await request.ReadFormAsync() : FormCollection.Empty;
     if (q["grant_type"] != "password" || q["client_id"] != "portal")
         return Results.BadRequest(new { error = "unsupported_grant_type" });
     if (login == "" || q["username"] != login || q["password"] != password)

@@ -91,7 +91,7 @@ namespace Sonata.UtilsCOM.Tests
                 api.UseDebug = false;
                 Factory.Http.OnLog -= log;
             }
-            Assert.Contains(lines, l => l.Contains(portal.Host + "oauth/token?") && l.EndsWith("&password=***"));
+            Assert.Contains(lines, l => l.EndsWith(portal.Host + "oauth/token"));
             Assert.Contains(lines, l => l.EndsWith(": ***"));
             Assert.DoesNotContain(lines, l => l.Contains(Password) || l.Contains(api.Token));
         }
