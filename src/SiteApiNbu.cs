@@ -309,7 +309,7 @@ namespace Sonata.UtilsCOM
                 {
                     Token = (string)lContainer["access_token"];
                     if (Token == null) Token = "";
-                    int lSec = (int)lContainer["expires_in"];
+                    int lSec = (int?)lContainer["expires_in"] ?? 0;
                     // The token is treated as expired 10 s early. With expires_in 300 it is
                     // renewed after 290 s, so a request started near the limit does not carry an
                     // expiring token.
