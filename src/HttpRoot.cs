@@ -178,7 +178,6 @@ namespace Sonata.UtilsCOM
                 request.Method = "POST";
 
                 // The POST request boundary
-                Stream postDataStream = request.GetRequestStream();
                 // The boundary comes from the current clock ticks in hex, so each call gets a new
                 // one.
                 string boundary = "---------------------------" + DateTime.Now.Ticks.ToString("x");
@@ -186,27 +185,30 @@ namespace Sonata.UtilsCOM
                 // bodies are written without a trailing line break. Before the first delimiter it
                 // only adds an empty preamble.
                 byte[] formBoundaryBytes = Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
+                // Set before GetRequestStream: a header can't change once the stream is open.
                 request.ContentType = "multipart/form-data; boundary=" + boundary;
 
-                // add first form field
-                string formItem = "Content-Disposition: form-data; name=\"{0}\"\r\n\r\n{1}";
-                postDataStream.Write(formBoundaryBytes, 0, formBoundaryBytes.Length);
-                string item = string.Format(formItem, field, fieldName);
-                byte[] formItemBytes = Encoding.UTF8.GetBytes(item);
-                postDataStream.Write(formItemBytes, 0, formItemBytes.Length);
+                using (Stream postDataStream = request.GetRequestStream())
+                {
+                    // add first form field
+                    string formItem = "Content-Disposition: form-data; name=\"{0}\"\r\n\r\n{1}";
+                    postDataStream.Write(formBoundaryBytes, 0, formBoundaryBytes.Length);
+                    string item = string.Format(formItem, field, fieldName);
+                    byte[] formItemBytes = Encoding.UTF8.GetBytes(item);
+                    postDataStream.Write(formItemBytes, 0, formItemBytes.Length);
 
-                // add second form field
-                const string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: {2}\r\n\r\n";
-                postDataStream.Write(formBoundaryBytes, 0, formBoundaryBytes.Length);
-                string header = string.Format(headerTemplate, field, fieldName, "application/octet-stream");
-                byte[] headerBytes = Encoding.UTF8.GetBytes(header);
-                postDataStream.Write(headerBytes, 0, headerBytes.Length);
-                postDataStream.Write(data, 0, data.Length);
+                    // add second form field
+                    const string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: {2}\r\n\r\n";
+                    postDataStream.Write(formBoundaryBytes, 0, formBoundaryBytes.Length);
+                    string header = string.Format(headerTemplate, field, fieldName, "application/octet-stream");
+                    byte[] headerBytes = Encoding.UTF8.GetBytes(header);
+                    postDataStream.Write(headerBytes, 0, headerBytes.Length);
+                    postDataStream.Write(data, 0, data.Length);
 
-                // add closing boundary for POST request
-                byte[] endBoundaryBytes = Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
-                postDataStream.Write(endBoundaryBytes, 0, endBoundaryBytes.Length);
-                postDataStream.Close();
+                    // add closing boundary for POST request
+                    byte[] endBoundaryBytes = Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
+                    postDataStream.Write(endBoundaryBytes, 0, endBoundaryBytes.Length);
+                }
 
                 return request;
             }
