@@ -262,7 +262,8 @@ namespace Sonata.UtilsCOM
             }
             catch (Exception e)
             {
-                if ((e as WebException)?.Response is HttpWebResponse errorResponse) StatusCode = (int)errorResponse.StatusCode;
+                if ((e as WebException)?.Response is HttpWebResponse errorResponse)
+                    using (errorResponse) StatusCode = (int)errorResponse.StatusCode;
                 Log("  " + e.Message);
                 LastError = e.Message;
                 return null;
