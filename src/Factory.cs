@@ -1,7 +1,3 @@
-using System.Collections.Concurrent;
-using System.Runtime.Serialization.Json;
-using Newtonsoft.Json;
-
 namespace Sonata.UtilsCOM
 {
 	public static class Factory
