@@ -79,7 +79,7 @@ namespace Sonata.UtilsCOM
             // connection opened in the process, not just this request.
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-            request.UserAgent = "Sonata WebUtils " + Assembly.GetExecutingAssembly().GetName().Version.ToString();
+            request.UserAgent = "Sonata WebUtils " + Assembly.GetExecutingAssembly().GetName().Version;
 
             request.ContentType = ContentType;
             request.Timeout = Timeout;
@@ -237,11 +237,11 @@ namespace Sonata.UtilsCOM
                     // code from the exception's response, and a call with no reply keeps 0.
                     StatusCode = (int)webResponse.StatusCode;
                     if (UseDebug)
-                        Log("    результат запиту (" + StatusCode.ToString() + "): " + GetHttpStatusText(webResponse.StatusCode));
+                        Log("    результат запиту (" + StatusCode + "): " + GetHttpStatusText(webResponse.StatusCode));
 
                     if (!IsSuccessStatusCode(webResponse.StatusCode))
                     {
-                        LastError = StatusCode.ToString() + "  " + GetHttpStatusText(webResponse.StatusCode);
+                        LastError = StatusCode + "  " + GetHttpStatusText(webResponse.StatusCode);
                         return null;
                     }
 

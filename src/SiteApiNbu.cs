@@ -122,8 +122,6 @@ namespace Sonata.UtilsCOM
         /// </summary>
         private bool EnsureAutorization(string host, string login, string pass)
         {
-            string s;
-
             if (host == "")
             {
                 LastError = "Не вказано адресу серверу";
@@ -132,7 +130,7 @@ namespace Sonata.UtilsCOM
             }
 
             if (Token == "" || FTokenExpiresTime <= DateTime.Now || FLastLogin != login)
-                return Autorization(host, login, pass, out s);
+                return Autorization(host, login, pass, out _);
 
             return true;
         }
@@ -368,7 +366,7 @@ namespace Sonata.UtilsCOM
 
             // On success result is replaced by the fileid value alone. A reply without that key is
             // reported as a missing document GUID.
-            JObject lContainer = Newtonsoft.Json.Linq.JObject.Parse(result);
+            JObject lContainer = JObject.Parse(result);
             if (lContainer != null && lContainer.ContainsKey("fileid"))
             {
                 result = (string)lContainer["fileid"];
