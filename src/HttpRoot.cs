@@ -159,10 +159,10 @@ namespace Sonata.UtilsCOM
 
         /// <summary>
         /// Builds a two-part multipart body. It holds a plain field named by field with value
-        /// fieldName, then a file part with the same field name, fieldName as filename and data as
+        /// fileName, then a file part with the same field name, fileName as its filename and data as
         /// octet-stream content.
         /// </summary>
-        private HttpWebRequest PrepareRequest(string url, string field, string fieldName, byte[] data)
+        private HttpWebRequest PrepareRequest(string url, string field, string fileName, byte[] data)
         {
             LastError = "";
             try
@@ -192,14 +192,14 @@ namespace Sonata.UtilsCOM
                     // add first form field
                     string formItem = "Content-Disposition: form-data; name=\"{0}\"\r\n\r\n{1}";
                     postDataStream.Write(formBoundaryBytes, 0, formBoundaryBytes.Length);
-                    string item = string.Format(formItem, field, fieldName);
+                    string item = string.Format(formItem, field, fileName);
                     byte[] formItemBytes = Encoding.UTF8.GetBytes(item);
                     postDataStream.Write(formItemBytes, 0, formItemBytes.Length);
 
                     // add second form field
                     const string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: {2}\r\n\r\n";
                     postDataStream.Write(formBoundaryBytes, 0, formBoundaryBytes.Length);
-                    string header = string.Format(headerTemplate, field, fieldName, "application/octet-stream");
+                    string header = string.Format(headerTemplate, field, fileName, "application/octet-stream");
                     byte[] headerBytes = Encoding.UTF8.GetBytes(header);
                     postDataStream.Write(headerBytes, 0, headerBytes.Length);
                     postDataStream.Write(data, 0, data.Length);
@@ -281,9 +281,9 @@ namespace Sonata.UtilsCOM
             return SendRequest(request);
         }
 
-        public string Post(string url, string field, string fieldName, byte[] data)
+        public string Post(string url, string field, string fileName, byte[] data)
         {
-            var request = PrepareRequest(url, field, fieldName, data);
+            var request = PrepareRequest(url, field, fileName, data);
             return SendRequest(request);
         }
 

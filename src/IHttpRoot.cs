@@ -15,6 +15,6 @@ namespace Sonata.UtilsCOM
         string ContentType { get; set; }
         string Get(string url);
         string Post(string url, string reqObject);
-        string Post(string url, string field, string fieldName, byte[] data);
+        string Post(string url, string field, string fileName, byte[] data);
     }
 }
