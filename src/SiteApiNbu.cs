@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using System;
+using System.Net;
 
 namespace Sonata.UtilsCOM
 {
@@ -324,7 +325,7 @@ namespace Sonata.UtilsCOM
             }
             // Wording for status 400 points the user to the login and password in the profile
             // settings.
-            if (Factory.Http.StatusCode == 400)
+            if (Factory.Http.StatusCode == (int)HttpStatusCode.BadRequest)
             {
                 LastError = "Не вдалося пройти авторизацію на порталі НБУ. Можливо, вказано некоректний логін або пароль до порталу у налаштуваннях поточного профілю." + Environment.NewLine + "Помилка:" + Environment.NewLine + LastError;
             }

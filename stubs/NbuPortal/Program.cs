@@ -33,7 +33,7 @@ app.MapPost("/oauth/token", async (HttpRequest request) =>
 var v1 = app.MapGroup("/v1").AddEndpointFilter(async (context, next) =>
 {
     string header = context.HttpContext.Request.Headers.Authorization.ToString();
-    if (!header.StartsWith("Bearer ") || !tokens.TryGetValue(header.Substring(7), out var expires) || expires < DateTime.UtcNow)
+    if (!header.StartsWith("Bearer ") || !tokens.TryGetValue(header.Substring("Bearer ".Length), out var expires) || expires < DateTime.UtcNow)
         return Results.Unauthorized();
     return await next(context);
 });
